@@ -88,6 +88,8 @@ namespace OmegaLauncher.Core
             var removals = GetPendingRemovals(clientFolder);
 
             DeleteFolder(transactionFolder);
+            if (entries.Count == 0 && removals.Count == 0)
+                return new AppliedFileTransaction(clientFolder, new List<JournalEntry>());
             try
             {
                 var listUri = new Uri(ServerRegistry.Current.PatchListUrl);
