@@ -42,9 +42,7 @@ namespace OmegaLauncher.Core.Tests
                 host.Install(TestHost.Client);
                 await host.Core.StartAsync();
                 string path = Path.Combine(host.ClientFolder, "data/game.dat");
-                var written = File.GetLastWriteTimeUtc(path);
-                File.WriteAllText(path, "game data v0");
-                File.SetLastWriteTimeUtc(path, written);
+                TestHost.RewriteKeepingStamp(path, "game data v0");
 
                 Assert.True(await host.Core.StartGameAsync());
                 Assert.Equal("game data v1", File.ReadAllText(path));

@@ -130,6 +130,14 @@ namespace OmegaLauncher.Core.Tests
             return path;
         }
 
+        /// <summary>Changes a file's content but not its length or write time, as a stamp or cache would miss.</summary>
+        public static void RewriteKeepingStamp(string path, string text)
+        {
+            var written = File.GetLastWriteTimeUtc(path);
+            File.WriteAllText(path, text);
+            File.SetLastWriteTimeUtc(path, written);
+        }
+
         private async Task ServeAsync()
         {
             while (_listener.IsListening)

@@ -156,10 +156,7 @@ namespace OmegaLauncher.Core.Tests
                 host.Publish("2.2.0", 7, TestHost.Client);
                 host.Install(TestHost.Client);
                 await host.Core.StartAsync();
-                string path = Path.Combine(host.ClientFolder, "data/game.dat");
-                var written = File.GetLastWriteTimeUtc(path);
-                File.WriteAllText(path, "game data v2");
-                File.SetLastWriteTimeUtc(path, written);
+                TestHost.RewriteKeepingStamp(Path.Combine(host.ClientFolder, "data/game.dat"), "game data v2");
                 var offered = new TaskCompletionSource<bool>();
                 host.Core.ShowUpdateRequested += (sender, visible) => offered.TrySetResult(visible);
 
