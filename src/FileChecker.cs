@@ -42,8 +42,8 @@ namespace OmegaLauncher.Core
      // Unpublished files or remaining CRC mismatches undo the whole transaction. Nothing is kept
      // partially applied.
      if(!ValidateNoUnexpectedFiles(core)||!ValidateCrcResult(core)) { transaction.RollbackOrThrow();return false;}
-     // The stamp is saved before Complete. If Complete throws, the catch block rolls back.
-     UpdateState.Save(clientFolder,CoreGlobals.PatchUpdateVersion,core.DetectedClientVersion,CoreGlobals.PatchListHash);transaction.Complete();
+     // The stamp is saved only after Complete, so a Complete that throws and rolls back leaves no stamp.
+     transaction.Complete();UpdateState.Save(clientFolder,CoreGlobals.PatchUpdateVersion,core.DetectedClientVersion,CoreGlobals.PatchListHash);
      ReportUpToDate(core);return true;}
    catch(Exception e)
    { if(transaction!=null){try{transaction.RollbackOrThrow();}catch(Exception rollback){CoreDiagnostics.Log("Integrity","rollback final falhou: "+rollback.Message);e=new AggregateException(e,rollback);}}

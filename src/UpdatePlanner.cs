@@ -10,8 +10,8 @@ namespace OmegaLauncher.Core
         /// <summary>
         /// A missing client always means reinstall. Unparseable versions fall back to Normal,
         /// meaning a plain file check. Otherwise, for example, local 2.2.0 with remote 2.2.5 gives
-        /// Incremental, remote 2.3.0 gives FullPackage, remote 3.0.0 gives ReinstallClient, and
-        /// remote 2.1.9 gives Blocked.
+        /// Incremental, remote 2.3.0 gives FullPackage (Incremental when no package URL is published),
+        /// remote 3.0.0 gives ReinstallClient, and remote 2.1.9 gives Blocked.
         /// </summary>
         public static UpdateAction Decide(string localVersion, string remoteVersion,
             bool clientInstalled, bool hasPackageUrl)
@@ -28,7 +28,7 @@ namespace OmegaLauncher.Core
 
             // Only reached when remote is newer, so a differing major here is always an upgrade.
             if (remote[0] != local[0]) return UpdateAction.ReinstallClient; // mudou o major
-            if (remote[1] != local[1]) return UpdateAction.FullPackage;     // mudou o minor
+            if (remote[1] != local[1]) return hasPackageUrl ? UpdateAction.FullPackage : UpdateAction.Incremental; // mudou o minor
             return UpdateAction.Incremental;                                // so o patch
         }
 

@@ -60,7 +60,10 @@ namespace OmegaLauncher.Core.Tests
                 Assert.False(host.Core.CheckMinorVersionUpdate());
 
                 var next = new Dictionary<string, string>(TestHost.Client) { ["data/game.dat"] = "game data v2.3" };
-                host.PublishPackage(host.Publish("2.3.0", 9, next), next);
+                var list = host.Publish("2.3.0", 9, next);
+                await host.Core.RefreshAsync();
+                Assert.True(host.Core.CheckIncrementalVersionUpdate()); // no package: the files come one by one
+                host.PublishPackage(list, next);
                 await host.Core.RefreshAsync();
                 Assert.True(host.Core.CheckMinorVersionUpdate());
                 Assert.False(host.Core.CheckIncrementalVersionUpdate());
